@@ -65,7 +65,9 @@ namespace PelteTor.Modules
                     ErrorHandler.GetInstance().UpdateError(1003, 1);
                     monitor.Connected += Monitor_Connected;
                     monitor.Disconnected += Monitor_Disconnected;
-                    monitor.StartAsync();
+                    // Attached to the poller, the monitor listens before the connect below, so a fast
+                    // connect's event is not lost.
+                    monitor.AttachToPoller(p);
 
                     client.Options.Linger = TimeSpan.FromSeconds(5);
                     client.Connect($"tcp://{uvcfg.IP}:{uvcfg.Port}");
@@ -291,6 +293,8 @@ namespace PelteTor.Modules
         private void Client_ReceiveReady(object? sender, NetMQSocketEventArgs e)
         {
             //工作线程不处理，交给队列线程处理
+            // Each StreamSocket message starts with the peer's identity frame, which is not data.
+            e.Socket.SkipFrame();
             queue.Enqueue(e.Socket.ReceiveFrameBytes());
         }
     }
