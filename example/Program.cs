@@ -78,8 +78,6 @@ namespace PelteTor.Example
                     Console.WriteLine(Help);
                 }
             }
-            // The module's reader thread keeps the process alive, so the host ends it.
-            Environment.Exit(0);
         }
     }
 }

@@ -339,10 +339,9 @@ namespace PelteTor.Modules
                     Log.Warn("波长设置失败!");
                     return false;
                 }
-                // Wavelength 2 is placed before wavelength 1 in one payload; for 254 and 0 the
-                // data is "0254". The string is not padded, so its length depends on the digit
-                // counts.
-                var data = $"{waveLength2}{waveLength1}";
+                // Wavelength 2 is placed before wavelength 1 in one payload, each right-aligned in
+                // three characters as for channel 3; for 254 and 0 the data is "  0254".
+                var data = $"{waveLength2,3}{waveLength1,3}";
                 uV.send.Enqueue(UVHelp.Create(uV.uvcfg.DeviceID, 0, 10, data));
 
                 paramValue = value.Params.FirstOrDefault(x => x.Name == "采集波长3");

@@ -59,7 +59,7 @@ namespace PelteTor.Modules
                 p.Add(netMQTimer);
                 using (p)
                 {
-                    var monitor = new NetMQMonitor(client, "inproc://monitor.socket", SocketEvents.Connected | SocketEvents.Disconnected);
+                    using var monitor = new NetMQMonitor(client, "inproc://monitor.socket", SocketEvents.Connected | SocketEvents.Disconnected);
                     // Error 1 is raised before connecting and cleared only by the Connected
                     // handler.
                     ErrorHandler.GetInstance().UpdateError(1003, 1);
@@ -78,6 +78,8 @@ namespace PelteTor.Modules
 
                     Thread thread = new Thread(new ThreadStart(UVCommandThread));
                     thread.Priority = ThreadPriority.Lowest;
+                    // A background thread, so the blocked reader does not keep the process alive.
+                    thread.IsBackground = true;
                     thread.Start();
                     // Blocks the calling thread until the poller is stopped.
                     p.Run();

@@ -91,6 +91,10 @@ namespace PelteTor.Tests
             uv.SetMtdValue(Method("液相检测器", ("采集波长1", true), ("波长1", 254), ("采集波长2", true), ("波长2", 280)));
             uv.SetMtdValue(Method("记录数据", ("开关状态", true)));
             Assert.Equal("!50010280254", ReadUntil(stream, "10").Substring(0, 12));
+            // Each wavelength keeps its three places, so channel 1 off reads as 0 and not as a shifted 280.
+            uv.SetMtdValue(Method("液相检测器", ("采集波长1", false), ("波长1", 254), ("采集波长2", true), ("波长2", 280)));
+            uv.SetMtdValue(Method("记录数据", ("开关状态", true)));
+            Assert.Equal("!50010280  0", ReadUntil(stream, "10").Substring(0, 12));
 
             uv.SetMtdValue(Method("液相检测器", ("采集波长1", true), ("波长1", 150), ("采集波长2", false), ("波长2", 280)));
             uv.SetMtdValue(Method("记录数据", ("开关状态", true)));
@@ -99,8 +103,8 @@ namespace PelteTor.Tests
 
             detector.Close();
             listener.Stop();
-            Assert.True(SpinWait.SpinUntil(() => uv.GetState() == ModuleState.DisConnected && Raised(3), 10000));
-            Assert.False(Raised(2));
+            // The handler raises 3 before it clears 2, so both are awaited together.
+            Assert.True(SpinWait.SpinUntil(() => uv.GetState() == ModuleState.DisConnected && Raised(3) && !Raised(2), 10000));
         }
     }
 }
