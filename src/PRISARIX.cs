@@ -127,7 +127,7 @@ namespace PelteTor.Modules
                         },
                         new PluginParamDef()
                         {
-                            Name="波长1", MinValue = 190,MaxValue=700,Defvalue = (int)190,Type="int",Unit="nm" ,Sub=0
+                            Name="波长1", MinValue = 190,MaxValue=700,Defvalue = 190,Type="int",Unit="nm" ,Sub=0
                         },
                         new PluginParamDef()
                         {

@@ -198,7 +198,7 @@ namespace PelteTor.Modules
         /// </summary>
         private IEnumerable<byte[]> GetMessage(byte[] bytes)
         {
-            var lst = new List<byte[]>() as IEnumerable<byte[]>;
+            IEnumerable<byte[]> lst = new List<byte[]>();
 
             var ret = Math.DivRem(bytes.Length, 16, out int rem);
             if (rem == 0)
@@ -212,7 +212,7 @@ namespace PelteTor.Modules
         }
         private IEnumerable<byte[]> GetMessage(List<byte> bytes, byte bt1, byte bt2)
         {
-            var lst = new List<byte[]>() as IEnumerable<byte[]>;
+            IEnumerable<byte[]> lst = new List<byte[]>();
             int index = 0;
             do
             {

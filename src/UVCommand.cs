@@ -70,7 +70,7 @@ namespace PelteTor.Modules
             {
                 value = "";
             }
-            value = value.PadLeft(6, (char)0x20);
+            value = value.PadLeft(6, ' ');
             var message_str = $"!{deviceId}{ai}{pfc.ToString().PadLeft(2, '0')}{value}";
 
             byte[] data = Encoding.ASCII.GetBytes(message_str);
@@ -87,7 +87,7 @@ namespace PelteTor.Modules
         private static int CalculateCrc(byte[] data)
         {
             // 计算校验和
-            var checksum = Enumerable.Sum((IEnumerable<byte>)data, b => b) % 256;
+            var checksum = Enumerable.Sum(data, b => b) % 256;
             return checksum;
         }
 
