@@ -465,7 +465,7 @@ namespace PelteTor.Modules
                 {
                     // Takes the latest raw reading as the new zero; if no sample has been emitted
                     // yet, the previous baseline is kept unchanged.
-                    this.baseline = SignalValue - 0;
+                    this.baseline = SignalValue;
                 }
             }
         }

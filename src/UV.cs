@@ -277,8 +277,7 @@ namespace PelteTor.Modules
                     // consumer lags.
                     if (CommandQueue.Count > 10000)
                     {
-                        UVCommand item;
-                        CommandQueue.TryDequeue(out item);
+                        CommandQueue.TryDequeue(out UVCommand _);
                     }
                     CommandQueue.Enqueue(packet);
                     return true;

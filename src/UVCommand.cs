@@ -38,8 +38,7 @@ namespace PelteTor.Modules
             value = value.TrimEnd();
             byte[] data = Encoding.ASCII.GetBytes(value);
             // 计算校验和
-            var checksum = Enumerable.Sum(data.Take(data.Length - 3), b => b) % 256 == Convert.ToInt32(Encoding.ASCII.GetString(data.Skip(data.Length-3).Take(3).ToArray()));
-            return checksum;
+            return Enumerable.Sum(data.Take(data.Length - 3), b => b) % 256 == Convert.ToInt32(Encoding.ASCII.GetString(data.Skip(data.Length-3).Take(3).ToArray()));
         }
 
         /// <summary>
@@ -50,8 +49,7 @@ namespace PelteTor.Modules
         public static bool VerifyChecksum(byte[] data)
         {
             // 计算校验和
-            var checksum = data.Take(data.Length - 4).Sum(b => b) % 256 == Convert.ToInt32(Encoding.ASCII.GetString(data.Skip(data.Length - 4).Take(3).ToArray()));
-            return checksum;
+            return data.Take(data.Length - 4).Sum(b => b) % 256 == Convert.ToInt32(Encoding.ASCII.GetString(data.Skip(data.Length - 4).Take(3).ToArray()));
         }
 
         public static void Parse(string value)
@@ -87,8 +85,7 @@ namespace PelteTor.Modules
         private static int CalculateCrc(byte[] data)
         {
             // 计算校验和
-            var checksum = Enumerable.Sum(data, b => b) % 256;
-            return checksum;
+            return Enumerable.Sum(data, b => b) % 256;
         }
 
         /// <summary>
