@@ -490,8 +490,9 @@ namespace PelteTor.Modules
             // default 1 a burst of readings can sit up to a second before draining.
             TimeSpan dt = TimeSpan.FromSeconds(SignalProcessorCfg.RefreshInterval);
             // Number of samples per emitted batch, assuming IntervalTime is in milliseconds; the
-            // default 50 gives 20 samples. An IntervalTime above 1000 makes count 0, and 0 throws
-            // DivideByZeroException before the loop starts.
+            // default 50 gives 20 samples. An IntervalTime above 1000 makes count 0, so every sample
+            // is sent as an empty batch; an IntervalTime of 0 throws DivideByZeroException before
+            // the loop starts.
             int count = (int)(1000 / SignalProcessorCfg.IntervalTime);
             int i = 0;
             while (true)
